@@ -1,0 +1,15 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+namespace SyleRen.AgentPortalLauncher
+{
+    internal static class UpdatePathExtensions
+    {
+        internal static bool AnyPartInvalid(this string[] parts)
+        {
+            foreach (string part in parts)
+                if (part.Length == 0 || part == "." || part == "..") return true;
+            return false;
+        }
+    }
+}
