@@ -58,7 +58,7 @@ namespace SyleRen.AgentPortalLauncher.Tests
                 if (fault == "signature") offer.RestartRequired = true;
                 Assert.Throws<InvalidDataException>(() => ClientUpdateManager.Install(package, offer, key.ToXmlString(false), Progress(), folder));
             }
-            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(folder, "..")).Where(entry => !entry.EndsWith("app")));
+            Assert.Equal(new[] { folder }, Directory.GetFileSystemEntries(Path.Combine(folder, "..")).Select(Path.GetFullPath));
             Assert.Empty(Directory.GetFileSystemEntries(folder));
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -46,9 +47,9 @@ namespace SyleRen.AgentPortalLauncher
 
         internal static async Task<ClientUpdateOffer> GetOfferAsync(Dictionary<string, string> config)
         {
-            using (WebClient web = new WebClient { Encoding = Encoding.UTF8 })
+            using (HttpClient http = new HttpClient())
             {
-                Dictionary<string, string> f = Program.ParseConfig(await web.DownloadStringTaskAsync(UpdateUri(config, "version=" + CurrentVersion)));
+                Dictionary<string, string> f = Program.ParseConfig(await http.GetStringAsync(UpdateUri(config, "version=" + CurrentVersion)).ConfigureAwait(false));
                 if (f.Count == 0) return null;
                 ClientUpdateOffer offer = new ClientUpdateOffer { ReleaseId = f["ReleaseId"], Version = f["Version"], Size = long.Parse(f["Size"]), Sha256 = f["Sha256"], RestartRequired = bool.Parse(f["RestartRequired"]), Signature = f["Signature"] };
                 return new Version(offer.Version) > new Version(CurrentVersion) && offer.ReleaseId != installedRelease ? offer : null;
