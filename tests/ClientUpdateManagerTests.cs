@@ -47,7 +47,7 @@ namespace SyleRen.AgentPortalLauncher.Tests
         {
             using (RSA key = RSA.Create())
             {
-                byte[] package = Zip(fault == "path" ? "../escaped.txt" : "sub/ok.txt");
+                byte[] package = fault == "path" ? Zip("sub/ok.txt", "../escaped.txt") : Zip("sub/ok.txt");
                 ClientUpdateOffer offer;
                 using (SHA256 sha = SHA256.Create())
                     offer = new ClientUpdateOffer { ReleaseId = "r1", Version = "1.0.1", Size = package.Length, Sha256 = BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "") };
@@ -78,12 +78,13 @@ namespace SyleRen.AgentPortalLauncher.Tests
             return progress;
         }
 
-        private static byte[] Zip(string path)
+        private static byte[] Zip(params string[] paths)
         {
             MemoryStream data = new MemoryStream();
             using (ZipArchive zip = new ZipArchive(data, ZipArchiveMode.Create, true))
-            using (StreamWriter writer = new StreamWriter(zip.CreateEntry(path).Open()))
-                writer.Write("changed");
+                foreach (string path in paths)
+                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry(path).Open()))
+                        writer.Write("changed");
             return data.ToArray();
         }
     }
