@@ -62,6 +62,24 @@ namespace SyleRen.AgentPortalLauncher.Tests
             Assert.Empty(Directory.GetFileSystemEntries(folder));
         }
 
+        [Fact]
+        public void FailedExtractionPutsBackTheFilesItReplaced()
+        {
+            File.WriteAllText(Path.Combine(folder, "changed.txt"), "1.0.0");
+            Directory.CreateDirectory(Path.Combine(folder, "busy.txt"));
+            byte[] package = Zip("changed.txt", "busy.txt");
+            using (RSA key = RSA.Create())
+            using (SHA256 sha = SHA256.Create())
+            {
+                ClientUpdateOffer offer = new ClientUpdateOffer { ReleaseId = "r1", Version = "1.0.1", Size = package.Length, Sha256 = BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "") };
+                byte[] signed = Encoding.UTF8.GetBytes(string.Join("\n", offer.ReleaseId, offer.Version, offer.Size, offer.Sha256, offer.RestartRequired));
+                offer.Signature = Convert.ToBase64String(key.SignData(signed, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+                Assert.ThrowsAny<Exception>(() => ClientUpdateManager.Install(package, offer, key.ToXmlString(false), Progress(), folder));
+            }
+            Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(folder, "changed.txt")));
+            Assert.False(File.Exists(Path.Combine(folder, "changed.txt.old")));
+        }
+
         [Theory]
         [InlineData(" Remote ", true)]
         [InlineData("local", false)]

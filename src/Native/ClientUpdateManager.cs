@@ -93,16 +93,28 @@ namespace SyleRen.AgentPortalLauncher
                 foreach (ZipArchiveEntry entry in zip.Entries)
                     if (entry.FullName.Split('/', '\\').AnyPartInvalid()) throw new InvalidDataException("مسار غير صالح في الحزمة: " + entry.FullName);
                 progress.SetProgress(90, "جاري تثبيت التحديث...");
-                foreach (ZipArchiveEntry entry in zip.Entries)
+                List<string> written = new List<string>(), moved = new List<string>();
+                try
                 {
-                    string target = Path.Combine(folder, entry.FullName);
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    if (File.Exists(target))
+                    foreach (ZipArchiveEntry entry in zip.Entries)
                     {
-                        File.Delete(target + ".old");
-                        File.Move(target, target + ".old");
+                        string target = Path.Combine(folder, entry.FullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        if (File.Exists(target))
+                        {
+                            File.Delete(target + ".old");
+                            File.Move(target, target + ".old");
+                            moved.Add(target);
+                        }
+                        written.Add(target);
+                        entry.ExtractToFile(target);
                     }
-                    entry.ExtractToFile(target);
+                }
+                catch
+                {
+                    foreach (string target in written) if (File.Exists(target)) File.Delete(target);
+                    foreach (string target in moved) File.Move(target + ".old", target);
+                    throw;
                 }
             }
             installedRelease = offer.ReleaseId;
