@@ -48,15 +48,7 @@ namespace SyleRen.AgentPortalLauncher.Tests
             using (RSA key = RSA.Create())
             {
                 byte[] package = fault == "path" ? Zip("sub/ok.txt", "../escaped.txt") : Zip("sub/ok.txt");
-                ClientUpdateOffer offer;
-                using (SHA256 sha = SHA256.Create())
-                    offer = new ClientUpdateOffer { ReleaseId = "r1", Version = "1.0.1", Size = package.Length, Sha256 = BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "") };
-                if (fault == "size") offer.Size++;
-                if (fault == "hash") offer.Sha256 = new string('0', 64);
-                byte[] signed = Encoding.UTF8.GetBytes(string.Join("\n", offer.ReleaseId, offer.Version, offer.Size, offer.Sha256, offer.RestartRequired));
-                offer.Signature = Convert.ToBase64String(key.SignData(signed, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-                if (fault == "signature") offer.RestartRequired = true;
-                Assert.Throws<InvalidDataException>(() => ClientUpdateManager.Install(package, offer, key.ToXmlString(false), Progress(), folder));
+                Assert.Throws<InvalidDataException>(() => ClientUpdateManager.Install(package, Offer(package, key, fault), key.ToXmlString(false), Progress(), folder));
             }
             Assert.Equal(new[] { folder }, Directory.GetFileSystemEntries(Path.Combine(folder, "..")).Select(Path.GetFullPath));
             Assert.Empty(Directory.GetFileSystemEntries(folder));
@@ -69,13 +61,7 @@ namespace SyleRen.AgentPortalLauncher.Tests
             Directory.CreateDirectory(Path.Combine(folder, "busy.txt"));
             byte[] package = Zip("changed.txt", "busy.txt");
             using (RSA key = RSA.Create())
-            using (SHA256 sha = SHA256.Create())
-            {
-                ClientUpdateOffer offer = new ClientUpdateOffer { ReleaseId = "r1", Version = "1.0.1", Size = package.Length, Sha256 = BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "") };
-                byte[] signed = Encoding.UTF8.GetBytes(string.Join("\n", offer.ReleaseId, offer.Version, offer.Size, offer.Sha256, offer.RestartRequired));
-                offer.Signature = Convert.ToBase64String(key.SignData(signed, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-                Assert.ThrowsAny<Exception>(() => ClientUpdateManager.Install(package, offer, key.ToXmlString(false), Progress(), folder));
-            }
+                Assert.ThrowsAny<Exception>(() => ClientUpdateManager.Install(package, Offer(package, key, null), key.ToXmlString(false), Progress(), folder));
             Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(folder, "changed.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "changed.txt.old")));
         }
@@ -94,6 +80,19 @@ namespace SyleRen.AgentPortalLauncher.Tests
             UpdateProgressForm progress = new UpdateProgressForm();
             Assert.NotEqual(IntPtr.Zero, progress.Handle);
             return progress;
+        }
+
+        private static ClientUpdateOffer Offer(byte[] package, RSA key, string fault)
+        {
+            ClientUpdateOffer offer;
+            using (SHA256 sha = SHA256.Create())
+                offer = new ClientUpdateOffer { ReleaseId = "r1", Version = "1.0.1", Size = package.Length, Sha256 = BitConverter.ToString(sha.ComputeHash(package)).Replace("-", "") };
+            if (fault == "size") offer.Size++;
+            if (fault == "hash") offer.Sha256 = new string('0', 64);
+            byte[] signed = Encoding.UTF8.GetBytes(string.Join("\n", offer.ReleaseId, offer.Version, offer.Size, offer.Sha256, offer.RestartRequired));
+            offer.Signature = Convert.ToBase64String(key.SignData(signed, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            if (fault == "signature") offer.RestartRequired = true;
+            return offer;
         }
 
         private static byte[] Zip(params string[] paths)
