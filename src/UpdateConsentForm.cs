@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Drawing;
 namespace SyleRen.AgentPortalLauncher

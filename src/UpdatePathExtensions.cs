@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 namespace SyleRen.AgentPortalLauncher
 {
     internal static class UpdatePathExtensions

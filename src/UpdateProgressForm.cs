@@ -1,6 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Drawing;
 namespace SyleRen.AgentPortalLauncher
