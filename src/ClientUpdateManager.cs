@@ -49,9 +49,9 @@ namespace SyleRen.AgentPortalLauncher
         {
             using (HttpClient http = new HttpClient())
             {
-                Dictionary<string, string> f = Program.ParseConfig(await http.GetStringAsync(UpdateUri(config, "version=" + CurrentVersion)).ConfigureAwait(false));
-                if (f.Count == 0) return null;
-                ClientUpdateOffer offer = new ClientUpdateOffer { ReleaseId = f["ReleaseId"], Version = f["Version"], Size = long.Parse(f["Size"]), Sha256 = f["Sha256"], RestartRequired = bool.Parse(f["RestartRequired"]), Signature = f["Signature"] };
+                Dictionary<string, string> fields = Program.ParseConfig(await http.GetStringAsync(UpdateUri(config, "version=" + CurrentVersion)).ConfigureAwait(false));
+                if (fields.Count == 0) return null;
+                ClientUpdateOffer offer = new ClientUpdateOffer { ReleaseId = fields["ReleaseId"], Version = fields["Version"], Size = long.Parse(fields["Size"]), Sha256 = fields["Sha256"], RestartRequired = bool.Parse(fields["RestartRequired"]), Signature = fields["Signature"] };
                 return new Version(offer.Version) > new Version(CurrentVersion) && offer.ReleaseId != installedRelease ? offer : null;
             }
         }
