@@ -126,4 +126,14 @@ namespace SyleRen.AgentPortalLauncher
             return new Uri(new Uri(config["url"]), "client_update.php?" + query);
         }
     }
+
+    internal sealed class ClientUpdateOffer
+    {
+        public string ReleaseId;
+        public string Version;
+        public long Size;
+        public string Sha256;
+        public bool RestartRequired;
+        public string Signature;
+    }
 }

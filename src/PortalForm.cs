@@ -315,14 +315,4 @@ namespace SyleRen.AgentPortalLauncher
             base.WndProc(ref m);
         }
     }
-
-    internal sealed class ClientUpdateOffer
-    {
-        public string ReleaseId;
-        public string Version;
-        public long Size;
-        public string Sha256;
-        public bool RestartRequired;
-        public string Signature;
-    }
 }
